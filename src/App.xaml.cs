@@ -1,15 +1,8 @@
 using System;
 using System.Windows;
 using System.Windows.Threading;
-using CalraRex.Scanner.Core.Logging;
-using CalraRex.Scanner.Core.Privacy;
 using CalraRex.Scanner.Core.Scanner;
 using CalraRex.Scanner.Core.Reporting;
-using CalraRex.Scanner.Core.Api;
-using CalraRex.Scanner.Core.Platform;
-using CalraRex.Scanner.Core.Update;
-using CalraRex.Scanner.Core.Util;
-using IOPath = System.IO.Path;
 
 namespace CalraRex.Scanner.App;
 

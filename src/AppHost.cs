@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using CalraRex.Scanner.Core.Api;
 using CalraRex.Scanner.Core.Logging;
 using CalraRex.Scanner.Core.Platform;

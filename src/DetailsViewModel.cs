@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Input;
-using CalraRex.Scanner.Core.Scanner;
 
 namespace CalraRex.Scanner.App;
 

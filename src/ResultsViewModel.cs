@@ -10,10 +10,8 @@ using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;
 using CalraRex.Scanner.Core.Api;
-using CalraRex.Scanner.Core.Logging;
 using CalraRex.Scanner.Core.Model;
 using CalraRex.Scanner.Core.Reporting;
-using CalraRex.Scanner.Core.Scanner;
 
 namespace CalraRex.Scanner.App;
 
