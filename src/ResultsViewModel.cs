@@ -166,8 +166,7 @@ public sealed class ResultsViewModel : ObservableObject
 
     private void UpdateReportInfo()
     {
-        var r = _report;
-        ReportInfo = "Análisis " + r.ScanId + "\nHuella SHA-256: " + r.Integrity.ReportSha256;
+        ReportInfo = "Análisis " + _report.ScanId + "\nHuella SHA-256: " + _report.Integrity.ReportSha256;
     }
 
     private void Save()
