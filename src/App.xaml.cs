@@ -65,7 +65,7 @@ public partial class App : Application
         window.Show();
 
         // Comprobar si hay versión nueva de la herramienta y de las reglas, sin bloquear.
-        viewModel.CheckUpdatesAsync();
+        _ = viewModel.CheckUpdatesAsync();
     }
 
     /// <summary>

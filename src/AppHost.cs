@@ -71,7 +71,7 @@ public sealed class AppHost : IDisposable
         Rules = RuleStore.LoadBest();
         Log.Info("app", $"reglas {Rules.Pack.Version} ({Rules.Source})");
 
-        string api = Environment.GetEnvironmentVariable("SCSCANNER_API");
+        string? api = Environment.GetEnvironmentVariable("SCSCANNER_API");
         // An empty or whitespace-only variable counts as unset. A malformed value makes Uri throw,
         // which fails startup and reaches the dialog in App.OnStartup.
         Api = new ApiClient(new Uri(string.IsNullOrWhiteSpace(api) ? DefaultApi : api), version);
